@@ -372,6 +372,7 @@ namespace RainDropConnectClient
                             // RainDrop is running or unknown - show both buttons
                             ConnectButton.Visibility = Visibility.Visible;
                             RebootButton.Visibility = Visibility.Visible;
+                            RebootButton.Content = "Reboot";
                             
                             // Set button text based on status
                             if (connectionResponse.RainDropStatus?.ToLower() != "running")
