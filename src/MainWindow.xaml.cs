@@ -323,7 +323,8 @@ namespace RainDropConnectClient
         /// <summary>
         /// Picking a machine fetches its credentials at once and caches them for Connect. The
         /// countdown starts before the request, so its 60 seconds cover the fetch as well as the
-        /// user's next click. Any failure returns to the email screen.
+        /// user's next click. Any failure returns to the email screen. A reply or failure that a
+        /// later pick or a reset has overtaken is dropped.
         /// </summary>
         private async void RainDropComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -348,6 +349,11 @@ namespace RainDropConnectClient
                     // Automatically try to connect and get management credentials
                     App.Logger?.LogInfo($"Making deviceconnect request for RainDrop {rainDrop.InstanceName}");
                     var connectionResponse = await _apiService.GetManagementCredentialsAsync(_selectedRainDrop.InstanceId, _currentEmail!);
+                    // A reply that a later pick or a reset has overtaken is dropped.
+                    if (_selectedRainDrop != rainDrop)
+                    {
+                        return;
+                    }
 
                     // Both username and password must be present. A reply that lacks either counts
                     // as a failure.
@@ -401,6 +407,10 @@ namespace RainDropConnectClient
                 catch (Exception ex)
                 {
                     App.Logger?.LogError($"Error in deviceconnect request for RainDrop {rainDrop.InstanceName}", ex);
+                    if (_selectedRainDrop != rainDrop)
+                    {
+                        return;
+                    }
                     MessageBox.Show($"Failed to connect to RainDrop: {ex.Message}", "Connection Error",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                     ShowEmailSection(); // Return to email section on failure
